@@ -11,6 +11,11 @@ namespace AudiobookPlayer.Code {
     public event EventHandler<EventArgs> EndOfMediaEvent = delegate {};
     WindowsMediaPlayerClass _Player;
 
+    public MyPlayer() {
+      _Player = new WindowsMediaPlayerClass();
+      _Player.PlayStateChange += _Player_PlayStateChange;
+    }
+
     public double Duration {
       get {
         if (_Player.currentMedia == null) {
