@@ -1,4 +1,6 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using Xunit;
 
@@ -46,6 +48,25 @@ namespace AudiobookPlayer.Tests
                 writer.Write(new byte[dataLength]);
             }
             return path;
+        }
+
+        /// <summary>
+        /// Tags a file with an album and album artists, and a small picture when asked.
+        /// </summary>
+        public static void Tag(string path, string album, string[] albumArtists, bool withPicture)
+        {
+            using (var file = TagLib.File.Create(path))
+            {
+                file.Tag.Album = album;
+                file.Tag.AlbumArtists = albumArtists;
+                if (withPicture)
+                {
+                    var image = new MemoryStream();
+                    new Bitmap(4, 4).Save(image, ImageFormat.Png);
+                    file.Tag.Pictures = new TagLib.IPicture[] { new TagLib.Picture(new TagLib.ByteVector(image.ToArray())) };
+                }
+                file.Save();
+            }
         }
     }
 }

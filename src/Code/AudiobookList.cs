@@ -132,9 +132,7 @@ namespace AudiobookPlayer.Code
                 }
                 else if (Directory.Exists(dataToProcess))
                 {
-                    // GetFiles returns only the files at this level. Subfolders are not descended
-                    // here, unlike CheckDirectoryRecursive.
-                    string[] processList = Directory.GetFiles(dataToProcess);
+                    string[] processList = Directory.GetFileSystemEntries(dataToProcess);
                     GetFilesRecursive(processList, fileList);
                 }
             }
@@ -154,6 +152,7 @@ namespace AudiobookPlayer.Code
 
             if (list.FileList.Count>0)
             {
+                Directory.CreateDirectory(GetBasePath());
                 MediaInfo info = DetectMediaInfo.GetInfoFromFile(list.FileList[0], GetBasePath());
 
                 list.Title = info.Album;
