@@ -422,6 +422,7 @@ namespace AudiobookPlayer
                 Properties.Settings.Default.awsLocation = configWindow.WsLocation;
                 Properties.Settings.Default.awsAccessKey = configWindow.AccessKey;
                 Properties.Settings.Default.awsSecretKey = configWindow.SecretKey;
+                Properties.Settings.Default.Save();
             }
         }
 
