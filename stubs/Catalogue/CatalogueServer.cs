@@ -62,9 +62,10 @@ namespace Catalogue {
     void Answer(HttpListenerRequest request, HttpListenerResponse response) {
       string host = request.Headers["Host"];
       string[] url = request.RawUrl.Split(new[] {'?'}, 2);
+      string image = Path.Combine(_Folder, Path.GetFileName(url[0]));
       byte[] body;
-      if (url[0].StartsWith("/images/") && File.Exists(Path.Combine(_Folder, Path.GetFileName(url[0])))) {
-        body = File.ReadAllBytes(Path.Combine(_Folder, Path.GetFileName(url[0])));
+      if (url[0].StartsWith("/images/") && File.Exists(image)) {
+        body = File.ReadAllBytes(image);
       } else if (url[0] == "/onca/xml") {
         var query = ParseQuery(url.Length > 1 ? url[1] : "");
         if (!IsSigned(host, query)) {
@@ -117,9 +118,10 @@ namespace Catalogue {
     /// A book matches when every term given appears, ignoring case, in its title or its author.
     /// </summary>
     XElement Search(string host, params string[] terms) {
+      var given = terms.Where(t => !string.IsNullOrEmpty(t)).ToList();
       var books = File.ReadAllLines(Path.Combine(_Folder, "catalogue.txt"))
         .Select(line => line.Split('|'))
-        .Where(book => book.Length == 3 && terms.Where(t => !string.IsNullOrEmpty(t)).All(t => Has(book[0], t) || Has(book[1], t)))
+        .Where(book => book.Length == 3 && given.All(t => Has(book[0], t) || Has(book[1], t)))
         .ToList();
       return new XElement(Ns + "ItemSearchResponse",
         new XElement(Ns + "Items",
