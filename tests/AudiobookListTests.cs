@@ -54,13 +54,13 @@ namespace AudiobookPlayer.Tests
         {
             Assert.Null(AudiobookList.Load());
             var list = AudiobookList.Create(new List<string> { TestFiles.Wav(_Folder, "01.wav", 1) });
-            list.FileIndex = 0;
+            list.FileIndex = 1;
             list.Position = 12.5;
 
             AudiobookList.Save(list);
             var loaded = AudiobookList.Load();
 
-            Assert.Equal(0, loaded.FileIndex);
+            Assert.Equal(1, loaded.FileIndex);
             Assert.Equal(12.5, loaded.Position);
             string saved = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AudioBookPlayer", "Audiobook.list");
             File.WriteAllText(saved, "not a list");
