@@ -60,6 +60,23 @@ namespace AudiobookPlayer.Tests
         }
 
         [Fact]
+        public void TagAlbumStaysWhenTheLookupFindsNothing()
+        {
+            string part = TestFiles.Wav(_Folder, "Part 01.wav", 1);
+            TestFiles.Tag(part, "A Book Not Listed", null, false);
+
+            Assert.Equal("A Book Not Listed", AudiobookList.BuildNewList(new[] { part }).Title);
+        }
+
+        [Fact]
+        public void FileNameOfDigitsOnlyMakesNoLookup()
+        {
+            string part = TestFiles.Wav(_Folder, "01.wav", 1);
+
+            Assert.Equal(part, AudiobookList.BuildNewList(new[] { part }).Title);
+        }
+
+        [Fact]
         public void NoAccessKeyMakesNoLookup()
         {
             Properties.Settings.Default.awsAccessKey = "";

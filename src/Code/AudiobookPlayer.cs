@@ -33,7 +33,13 @@ namespace AudiobookPlayer.Code {
       FillInfoFromTagLib(fileName, info, applicationPath);
       if (IsAlbumOrArtistMissing(info)) {
         var parts = GetTitleAndArtist(fileName);
-        FillInfoFromAmazon(parts, applicationPath, info);
+        // Searches into a separate MediaInfo so a value from the tags is kept; the catalogue only
+        // fills what is empty.
+        var newInfo = new MediaInfo();
+        FillInfoFromAmazon(parts, applicationPath, newInfo);
+        info.Album = string.IsNullOrEmpty(info.Album) ? newInfo.Album : info.Album;
+        info.Artist = string.IsNullOrEmpty(info.Artist) ? newInfo.Artist : info.Artist;
+        info.ArtFileName = newInfo.ArtFileName ?? info.ArtFileName;
         // Falls back to the path passed in, so the album is never left empty after a failed
         // lookup.
         if (string.IsNullOrEmpty(info.Album)) {
@@ -53,8 +59,9 @@ namespace AudiobookPlayer.Code {
     }
 
     private static void FillInfoFromAmazon(string[] parts, string applicationPath, MediaInfo info) {
-      // Without both keys no request can be signed, so info is returned untouched.
-      if (AmazonKeysNotFilled()) {
+      // Without both keys no request can be signed, and a file name of digits alone leaves nothing
+      // to search for, so info is returned untouched.
+      if (AmazonKeysNotFilled() || parts.Length == 0) {
         return;
       }
       string url;
