@@ -74,6 +74,8 @@ namespace AudiobookPlayer
                 _MyPlayer.Pause();
             } catch (Exception err)
             {
+                // The timer stops first, since it reaches the player while the error box is shown.
+                _BackgroundTask?.Stop();
                 UiShowError("Fatal error during startup :" + err.Message + "\r\nApplication will be shutdown.");
                 Close();
             }            

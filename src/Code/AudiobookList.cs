@@ -221,9 +221,11 @@ namespace AudiobookPlayer.Code
         {
             string mime = "application/octetstream";
             string ext = System.IO.Path.GetExtension(filename).ToLower();
-            RegistryKey rk = Registry.ClassesRoot.OpenSubKey(ext);
-            if (rk != null && rk.GetValue("Content Type") != null)
-                mime = rk.GetValue("Content Type").ToString();
+            using (RegistryKey rk = Registry.ClassesRoot.OpenSubKey(ext))
+            {
+                if (rk != null && rk.GetValue("Content Type") != null)
+                    mime = rk.GetValue("Content Type").ToString();
+            }
             return mime;
         }
 

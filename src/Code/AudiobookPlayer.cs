@@ -6,6 +6,7 @@ using System.Net;
 using System.Web;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -183,14 +184,14 @@ namespace AudiobookPlayer.Code {
     private static bool LoadImageFromUrl(string url, string fileName) {
       try {
         var request = WebRequest.Create(url);
-        HttpWebResponse response = (HttpWebResponse) request.GetResponse();
-        if (response.StatusCode == HttpStatusCode.OK) {
-          Stream inputStream = response.GetResponseStream();
-          // Whatever format the server sends is decoded and always re-saved as JPEG.
-          Image image = Image.FromStream(inputStream);
-          image.Save(fileName, ImageFormat.Jpeg);
-          inputStream.Close();
-          response.Close();
+        using (HttpWebResponse response = (HttpWebResponse) request.GetResponse()) {
+          if (response.StatusCode == HttpStatusCode.OK) {
+            Stream inputStream = response.GetResponseStream();
+            // Whatever format the server sends is decoded and always re-saved as JPEG.
+            using (Image image = Image.FromStream(inputStream)) {
+              image.Save(fileName, ImageFormat.Jpeg);
+            }
+          }
         }
       } catch (Exception) {
         return false;
@@ -204,10 +205,11 @@ namespace AudiobookPlayer.Code {
     /// </summary>
     private static void GetAlbumArt(File file, MediaInfo info, string applicationPath) {
       if (file.Tag.Pictures.Length > 0) {
-        info.ArtFileName = Path.Combine(applicationPath, "Cover.jpg");
+        string artFileName = Path.Combine(applicationPath, "Cover.jpg");
         var stream = new MemoryStream(file.Tag.Pictures[0].Data.Data);
         var image = Image.FromStream(stream);
-        image.Save(info.ArtFileName, ImageFormat.Jpeg);
+        image.Save(artFileName, ImageFormat.Jpeg);
+        info.ArtFileName = artFileName;
       }
     }
   }
@@ -293,7 +295,7 @@ namespace AudiobookPlayer.Code {
 
     private string GetTimestamp() {
       DateTime now = DateTime.UtcNow;
-      var timestamp = now.ToString("yyyy-MM-ddTHH:mm:ssZ");
+      var timestamp = now.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
       return timestamp;
     }
 
@@ -409,9 +411,10 @@ namespace AudiobookPlayer.Code {
 
     private static string CallAmazonWS(string url) {
       WebRequest request = WebRequest.Create(url);
-      WebResponse response = request.GetResponse();
-      var reader = new StreamReader(response.GetResponseStream());
-      return reader.ReadToEnd();
+      using (WebResponse response = request.GetResponse())
+      using (var reader = new StreamReader(response.GetResponseStream())) {
+        return reader.ReadToEnd();
+      }
 
     }
 

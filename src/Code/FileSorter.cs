@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace AudiobookPlayer.Code
@@ -32,8 +33,9 @@ namespace AudiobookPlayer.Code
         {
             List<FileNameAndOrder> list = CreateFileList(fileNames);
 
-            // The sort key comes from the digits only, so files without digits all get key 0.
-            list.Sort(FileNameAndOrder.CompareByOrder);
+            // The sort key comes from the digits only, so files without digits all get key 0. The
+            // sort is stable, so files with equal keys keep their given order.
+            list = list.OrderBy(x => x, Comparer<FileNameAndOrder>.Create(FileNameAndOrder.CompareByOrder)).ToList();
 
             return ListOfFileNames(list);
         }
