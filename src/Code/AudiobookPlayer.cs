@@ -289,14 +289,11 @@ namespace AudiobookPlayer.Code {
     }
 
     public string Sign(string queryString) {
-      IDictionary<string, string> parms = CreateDictionary(queryString);
-      return Sign(parms);
+      return Sign(CreateDictionary(queryString));
     }
 
     private string GetTimestamp() {
-      DateTime now = DateTime.UtcNow;
-      var timestamp = now.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
-      return timestamp;
+      return DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
     }
 
 
@@ -405,8 +402,7 @@ namespace AudiobookPlayer.Code {
         parameters["AuthorName"] = searchAuthor;
       }
       parameters["ResponseGroup"] = "ItemAttributes,Images";
-      var url = Sign(parameters);
-      return url;
+      return Sign(parameters);
     }
 
     private static string CallAmazonWS(string url) {
@@ -452,15 +448,13 @@ namespace AudiobookPlayer.Code {
     private static int GetResultCount(XContainer root, XNamespace ns) {
       var totalResults = root.Descendants(ns + "TotalResults").FirstOrDefault();
       if (totalResults != null && !string.IsNullOrEmpty(totalResults.Value)) {
-        var count = int.Parse(totalResults.Value);
-        return count;
+        return int.Parse(totalResults.Value);
       }
       return 0;
     }
 
     private static XElement GetFirstItem(XContainer root, XNamespace ns) {
-      var item = root.Descendants(ns + "Item").FirstOrDefault();
-      return item;
+      return root.Descendants(ns + "Item").FirstOrDefault();
     }
 
     private static void GetAuthorAndTitle(XContainer root, XNamespace ns, out string title, out string artist) {
