@@ -98,8 +98,7 @@ namespace AudiobookPlayer.Code
         {
             //get parent directory
             string parentName = Path.GetDirectoryName(fileName);
-            parentName = Path.GetFileName(parentName) + "/" + Path.GetFileNameWithoutExtension(fileName);
-            return parentName;
+            return Path.GetFileName(parentName) + "/" + Path.GetFileNameWithoutExtension(fileName);
         }
     }
 }
