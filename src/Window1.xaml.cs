@@ -419,7 +419,7 @@ namespace AudiobookPlayer
             // cancel, the settings stay unchanged.
             bool? result=configWindow.ShowDialog();
             
-            if (result == true && result != null)
+            if (result == true)
             {
                 Properties.Settings.Default.awsLocation = configWindow.WsLocation;
                 Properties.Settings.Default.awsAccessKey = configWindow.AccessKey;
